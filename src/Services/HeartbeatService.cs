@@ -23,7 +23,7 @@ namespace VeldaRex.Services
         // 本产品上报的客户端标识
         private const string ClientProduct = "ai";
 
-        private static Timer _timer;
+        private static System.Timers.Timer _timer;
         private static HttpClient _http;
         private static readonly object _gate = new object();
 
@@ -45,7 +45,7 @@ namespace VeldaRex.Services
                 if (_timer != null && _timer.Enabled) return; // 已在跑就不重复建
 
                 EnsureClientNoLock();
-                _timer = new Timer(60000);
+                _timer = new System.Timers.Timer(60000);
                 // Elapsed runs on a thread-pool thread. SendOnce catches its own exceptions, so
                 // none escape this handler.
                 _timer.Elapsed += async (_, __) => await SendOnce();

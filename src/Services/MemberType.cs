@@ -12,5 +12,6 @@ public enum MemberType
     Trial,      // 试用会员
     Day,        // 日会员
     Month,      // 月会员
-    Year        // 年会员
+    Year,       // 年会员
+    None        // 无会员
 }
