@@ -2,7 +2,10 @@
  * Defines the JSON shapes of the user's preferences and custom scenes. The defaults apply whenever
  * a key is missing from the JSON.
  */
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace VeldaRex.Services
@@ -52,5 +55,62 @@ namespace VeldaRex.Services
         /// Starts as an empty list so that a missing key needs no null check.
         /// </summary>
         [JsonProperty("customScenes")]      public List<AiSceneSetting> CustomScenes { get; set; } = new();
+    }
+
+    // 设置仓库：整份设置放在一个 JSON 文件里
+    public static class SettingsStore
+    {
+        private static readonly string[] BuiltInScenes = { "translate", "proofread", "summary" };
+
+        private static string StorePath =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VeldaRex", "settings.json");
+
+        // 文件缺失或损坏时回到默认设置
+        public static AppSettings Load()
+        {
+            try
+            {
+                if (File.Exists(StorePath))
+                    return JsonConvert.DeserializeObject<AppSettings>(File.ReadAllText(StorePath)) ?? new AppSettings();
+            }
+            catch (Exception) { }
+            return new AppSettings();
+        }
+
+        public static void Save(AppSettings settings)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
+            File.WriteAllText(StorePath, JsonConvert.SerializeObject(settings, Formatting.Indented));
+        }
+
+        // 去掉没有名称或提示词的场景，key 缺失或重复时重新生成
+        public static List<AiSceneSetting> SanitizeScenes(List<AiSceneSetting>? scenes)
+        {
+            var result = new List<AiSceneSetting>();
+            foreach (var s in scenes ?? new List<AiSceneSetting>())
+            {
+                if (s == null || string.IsNullOrWhiteSpace(s.Label) || string.IsNullOrWhiteSpace(s.Prompt)) continue;
+                var key = s.Key?.Trim() ?? "";
+                if (key.Length == 0 || BuiltInScenes.Contains(key) || result.Any(r => r.Key == key))
+                    key = "custom_" + Guid.NewGuid().ToString("N")[..8];
+                result.Add(new AiSceneSetting { Key = key, Label = s.Label.Trim(), Prompt = s.Prompt.Trim(), UseHistory = s.UseHistory });
+            }
+            return result;
+        }
+
+        public static List<string>? SanitizeCardScenes(List<string>? keys, List<AiSceneSetting> custom) => SanitizeKeys(keys, custom);
+
+        public static List<string>? SanitizeChipScenes(List<string>? keys, List<AiSceneSetting> custom) => SanitizeKeys(keys, custom);
+
+        // null 表示用户没自定义，原样保留；只留下内置或自定义场景里存在的 key
+        private static List<string>? SanitizeKeys(List<string>? keys, List<AiSceneSetting> custom)
+        {
+            if (keys == null) return null;
+            return keys.Where(k => BuiltInScenes.Contains(k) || custom.Any(c => c.Key == k)).Distinct().ToList();
+        }
+
+        // 自定义场景的提示词；内置或未知场景返回空串
+        public static string CustomScenePrompt(string scene) =>
+            Load().CustomScenes.FirstOrDefault(c => c.Key == scene)?.Prompt ?? "";
     }
 }
