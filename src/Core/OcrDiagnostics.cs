@@ -3,6 +3,8 @@
  * Log records each inference step, Diag the engine's set-up and checks, DiagException a failure
  * with its full exception. Writing never throws to the caller.
  */
+using System.IO;
+
 namespace VeldaRex.Core;
 
 public static class OcrDiagnostics

@@ -3,6 +3,7 @@
  */
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
 
 namespace VeldaRex.Core;
 

@@ -164,6 +164,7 @@ namespace VeldaRex.Login
             // stays up with the refresh button.
             if (e.IsSuccess)
             {
+                webView.Visibility = Visibility.Visible;
                 loadingMask.Visibility = Visibility.Collapsed;
                 _timeoutTimer?.Stop();
                 MatchPageBackground();
