@@ -45,6 +45,16 @@ public class StoreTests
         Assert.Null(SettingsStore.SanitizeCardScenes(null, scenes));
     }
 
+    [Fact]
+    public async Task UpdateCheckWithoutCheckNowAsksAtMostOnceADay()
+    {
+        File.Delete(Path.Combine(TestSupport.Dir, "VeldaRex", "update_check.txt"));
+        // The update server keeps its placeholder host, so asking it fails here.
+        await Assert.ThrowsAnyAsync<HttpRequestException>(() => UpdateChecker.CheckForUpdateAsync(false));
+        Assert.Null(await UpdateChecker.CheckForUpdateAsync(false));
+        await Assert.ThrowsAnyAsync<HttpRequestException>(() => UpdateChecker.CheckForUpdateAsync(true));
+    }
+
     private static Session NewSession(string id, string title, long updated, params (string Role, string Content)[] messages) =>
         new() { Id = id, Title = title, UpdatedAt = updated, CreatedAt = updated,
             Messages = messages.Select(m => new ChatMessage { Role = m.Role, Content = m.Content }).ToList() };
