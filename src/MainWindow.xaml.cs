@@ -91,7 +91,6 @@ namespace VeldaRex
 
         private void MainWindow_Closed(object? sender, EventArgs e)
         {
-            _bridge.CloseOverlay();
             _bridge.Shutdown();
             _hotkey?.Dispose();
             _tray?.Dispose();
