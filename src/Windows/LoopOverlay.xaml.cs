@@ -61,7 +61,7 @@ namespace VeldaRex
         protected override void OnClosing(CancelEventArgs e)
         {
             e.Cancel = true;
-            BtnHide_Click(this, new RoutedEventArgs());
+            HidePanel();
         }
 
         private void TitleBar_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => DragMove();
@@ -70,7 +70,10 @@ namespace VeldaRex
 
         private void BtnOpenMain_Click(object sender, RoutedEventArgs e) => OnOpenMain?.Invoke();
 
-        private void BtnHide_Click(object sender, RoutedEventArgs e)
+        private void BtnHide_Click(object sender, RoutedEventArgs e) => HidePanel();
+
+        /// <summary>收起浮窗，循环照跑</summary>
+        private void HidePanel()
         {
             Hide();
             OnHide?.Invoke();

@@ -15,7 +15,6 @@ namespace VeldaRex
     public partial class RegionSelector : Window
     {
         private Point _start;
-        private bool _dragging;
 
         /// <summary>屏幕像素坐标的选区；取消时为空</summary>
         public System.Drawing.Rectangle SelectedRegion { get; private set; }
@@ -52,7 +51,6 @@ namespace VeldaRex
         private void Canvas_MouseDown(object sender, MouseButtonEventArgs e)
         {
             _start = e.GetPosition(canvas);
-            _dragging = true;
             canvas.CaptureMouse();
             UpdateSelection(_start);
             selection.Visibility = Visibility.Visible;
@@ -60,13 +58,12 @@ namespace VeldaRex
 
         private void Canvas_MouseMove(object sender, MouseEventArgs e)
         {
-            if (_dragging) UpdateSelection(e.GetPosition(canvas));
+            if (canvas.IsMouseCaptured) UpdateSelection(e.GetPosition(canvas));
         }
 
         private void Canvas_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            if (!_dragging) return;
-            _dragging = false;
+            if (!canvas.IsMouseCaptured) return;
             canvas.ReleaseMouseCapture();
             var rect = new Rect(_start, e.GetPosition(canvas));
             var dpi = VisualTreeHelper.GetDpi(this);

@@ -157,10 +157,19 @@ function srtText() {
   return cues.map((c, i) => `${i + 1}\n${srt(c.t)} --> ${srt(i + 1 < cues.length ? cues[i + 1].t : c.t + 2)}\n${c.text}\n`).join('\n');
 }
 
+// The batch entry for file i, made on its first event.
+function itemAt(i) {
+  return task.items[i] || (task.items[i] = { fileName: task.files[i] || '', text: '', timed: [] });
+}
+
+function exportedToast(m) {
+  toast(m.ok ? '已导出到 ' + m.path : m.cancelled ? '已取消导出' : m.message);
+}
+
 function onTaskText(m) {
   const sec = m.startSec ?? -1;
   if (m.itemIndex !== undefined) {
-    const item = task.items[m.itemIndex] || (task.items[m.itemIndex] = { fileName: task.files[m.itemIndex] || '', text: '', timed: [] });
+    const item = itemAt(m.itemIndex);
     item.timed.push({ t: sec, text: m.text });
     item.text += (item.text ? '\n' : '') + m.text;
     renderItems();
@@ -306,7 +315,7 @@ const handlers = {
     renderMessages();
     post({ type: 'session.list' });
   },
-  'session.exported': m => toast(m.ok ? '已导出到 ' + m.path : m.cancelled ? '已取消导出' : m.message),
+  'session.exported': exportedToast,
   'task.picked': m => {
     attached = m.filePaths || [];
     $('attached').textContent = attached.length ? '已选：' + attached.join('、') + (m.skipped ? `（跳过 ${m.skipped} 个视频，图片和视频不能混选）` : '') : '';
@@ -333,7 +342,7 @@ const handlers = {
   },
   'task.itemstate': m => {
     if (!task || m.taskId !== task.id) return;
-    const item = task.items[m.index] || (task.items[m.index] = { fileName: task.files[m.index] || '', text: '', timed: [] });
+    const item = itemAt(m.index);
     item.state = m.state;
     item.error = m.error || undefined;
     renderItems();
@@ -344,7 +353,7 @@ const handlers = {
     else toast(m.message);
     if (task && m.taskId === task.id) finishTask('出错：' + m.message);
   },
-  'task.exported': m => toast(m.ok ? '已导出到 ' + m.path : m.cancelled ? '已取消导出' : m.message),
+  'task.exported': exportedToast,
   'settings.current': m => fillSettings(m.settings, m.appVersion),
   'update.status': m => {
     if (!m.available) {
