@@ -48,7 +48,6 @@ public class StoreTests
     [Fact]
     public async Task UpdateCheckWithoutCheckNowAsksAtMostOnceADay()
     {
-        File.Delete(Path.Combine(TestSupport.Dir, "VeldaRex", "update_check.txt"));
         // The update server keeps its placeholder host, so asking it fails here.
         await Assert.ThrowsAnyAsync<HttpRequestException>(() => UpdateChecker.CheckForUpdateAsync(false));
         Assert.Null(await UpdateChecker.CheckForUpdateAsync(false));
