@@ -491,7 +491,7 @@ namespace VeldaRex.Core
                     new float[] { -0.5f * factor + 0.5f, -0.5f * factor + 0.5f, -0.5f * factor + 0.5f, 0, 1 }
                 };
                 var colorMat = new System.Drawing.Imaging.ColorMatrix(colorMatrix);
-                var imageAttributes = new System.Drawing.Imaging.ImageAttributes();
+                using var imageAttributes = new System.Drawing.Imaging.ImageAttributes();
                 imageAttributes.SetColorMatrix(colorMat);
                 // Drawing through ImageAttributes applies the colour matrix to every pixel while
                 // copying at the same size.
@@ -1351,6 +1351,10 @@ namespace VeldaRex.Core
                     case 'A': repl = '4'; break;
                     case 'g': case 'q': repl = '9'; break;
                 }
+                // A B or T right after a digit and not before another is a billion or trillion
+                // suffix, as in "1.5B", and stays a letter.
+                if ((c == 'B' || c == 'T') && i > 0 && char.IsDigit(sb[i - 1]) && !(i < sb.Length - 1 && char.IsDigit(sb[i + 1])))
+                    repl = null;
 
                 if (repl.HasValue)
                 {
@@ -1669,7 +1673,7 @@ namespace VeldaRex.Core
         {
             // Returns a new bitmap that the caller must dispose; the input is only drawn onto it,
             // offset by the padding.
-            var result = new Bitmap(image.Width + padding * 2, image.Height + padding * 2);
+            var result = new Bitmap(image.Width + padding * 2, image.Height + padding * 2, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             using (var g = Graphics.FromImage(result))
             {
                 g.Clear(Color.White);

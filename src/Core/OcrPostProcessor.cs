@@ -7,7 +7,7 @@
  * judged as misreads, brackets or punctuation, and finally removes Latin-letter noise. Letter
  * noise is judged by IsNonsenseLetterSequence: two passes in Process call it in conservative mode,
  * and IsNonsenseText calls it in non-conservative mode as the last gate. No state is shared
- * between calls, because the only static field is a read-only lookup table and every other table
+ * between calls, because the only static fields are read-only lookup tables and every other table
  * is built inside the method that uses it.
  */
 using System;
@@ -30,6 +30,32 @@ namespace VeldaRex.Core
             { '一', new HashSet<char> { '第', '唯', '统', '同', '专', '万', '合', '如', '不', '划', '归', '单', '纯', '始', '终', '上', '下' } },
             { '你', new HashSet<char> { '是', '有', '和', '跟', '给', '让', '对', '向', '问', '看', '告', '带', '帮', '拉', '推', '陪', '求', '请', '叫', '爱', '想', '恨', '管', '信', '怨', '怪', '谢', '念', '随', '当' } },
             { '蓝', new HashSet<char> { '蔚', '宝', '天', '深', '浅', '淡', '藏', '翠', '碧', '靛', '海', '蓝', '科', '格', '阿' } }
+        };
+
+        /// <summary>
+        /// 真实英文常用词不能误判为噪点
+        /// </summary>
+        private static readonly string[] KnownRealEnglish = {
+            // 绝对常用
+            "ok", "no", "hi", "go", "up", "on", "in", "at", "to", "is", "it", "of", "or",
+            "an", "so", "do", "by", "if", "my", "we", "he", "me", "us", "am", "pm", "tv", "vs", "dj", "id", "ip",
+            "qq", "vip",
+            // 3-4 字
+            "the", "and", "for", "are", "but", "not", "you", "all", "can", "had", "her", "was", "one", "our", "out",
+            "day", "get", "has", "him", "his", "how", "its", "let", "may", "new", "now", "old", "see", "way", "who",
+            "did", "got", "put", "say", "she", "too", "use", "yes", "yet", "love", "life", "time", "good", "come",
+            "know", "take", "make", "like", "just", "over", "back", "with", "from", "have", "been", "will", "your",
+            "they", "this", "that", "what", "when", "were", "them", "than", "then", "some", "very", "also", "more",
+            "much", "here", "well", "only", "into",
+            // 更长的常用词
+            "allow", "call", "ball", "wall", "coal", "doll", "local", "lawn", "loan", "wool", "yawn", "bawl",
+            "below", "follow", "common", "balance", "always",
+            // 缩写/品牌术语
+            "usa", "ceo", "cfo", "app", "web", "api", "pdf", "gif", "cpu", "gpu", "ktv", "diy", "wifi", "baby",
+            "cool", "help", "stop", "miss", "name", "please", "sorry", "thank", "hello", "world", "balloon",
+            "banana", "canyon", "cowboy", "volcano", "balcony", "lobby",
+            // 其他常见词
+            "cannon", "canal", "anyway", "noway", "bowl", "claw", "blow", "bacon", "cocoa"
         };
 
 
@@ -665,33 +691,9 @@ namespace VeldaRex.Core
             string lower = letters.ToLower();
             int len = letters.Length;
 
-            // 真实英文常用词不能误判为噪点
-            var knownRealEnglish = new[] {
-                // 绝对常用
-                "ok", "no", "hi", "go", "up", "on", "in", "at", "to", "is", "it", "of", "or",
-                "an", "so", "do", "by", "if", "my", "we", "he", "me", "us", "am", "pm", "tv", "vs", "dj", "id", "ip",
-                "qq", "vip",
-                // 3-4 字
-                "the", "and", "for", "are", "but", "not", "you", "all", "can", "had", "her", "was", "one", "our", "out",
-                "day", "get", "has", "him", "his", "how", "its", "let", "may", "new", "now", "old", "see", "way", "who",
-                "did", "got", "put", "say", "she", "too", "use", "yes", "yet", "love", "life", "time", "good", "come",
-                "know", "take", "make", "like", "just", "over", "back", "with", "from", "have", "been", "will", "your",
-                "they", "this", "that", "what", "when", "were", "them", "than", "then", "some", "very", "also", "more",
-                "much", "here", "well", "only", "into",
-                // 更长的常用词
-                "allow", "call", "ball", "wall", "coal", "doll", "local", "lawn", "loan", "wool", "yawn", "bawl",
-                "below", "follow", "common", "balance", "always",
-                // 缩写/品牌术语
-                "usa", "ceo", "cfo", "app", "web", "api", "pdf", "gif", "cpu", "gpu", "ktv", "diy", "wifi", "baby",
-                "cool", "help", "stop", "miss", "name", "please", "sorry", "thank", "hello", "world", "balloon",
-                "banana", "canyon", "cowboy", "volcano", "balcony", "lobby",
-                // 其他常见词
-                "cannon", "canal", "anyway", "noway", "bowl", "claw", "blow", "bacon", "cocoa"
-            };
-
             // The whitelist is checked on the lowercased form, so "OK", "Ok" and "ok" all return
             // false before any case rule runs.
-            if (knownRealEnglish.Contains(lower)) return false;
+            if (KnownRealEnglish.Contains(lower)) return false;
 
             // 纯大写短词 ≤4 个字母：常见缩写/品牌整词放行
             if (letters.All(char.IsUpper) && len <= 4)
@@ -819,6 +821,8 @@ namespace VeldaRex.Core
             // 全部是字母且长度 2-8 时进一步检查
             if (letterCount == totalChars && totalChars >= 2 && totalChars <= 8)
             {
+                // A listed word, or a phrase of listed words such as "go on", is real text.
+                if (Regex.Matches(text, @"\p{L}+").All(m => KnownRealEnglish.Contains(m.Value.ToLower()))) return false;
                 // 调用专门的无意义字母序列判断（非保守模式）
                 if (IsNonsenseLetterSequence(cleanText, conservative: false)) return true;
                 // The call above uses non-conservative mode, so the letter-share rule applies
@@ -866,7 +870,7 @@ namespace VeldaRex.Core
                     && !new[] { "USA", "UK", "TV", "OK", "CEO", "CFO", "CTO", "HR", "IT", "AI", "APP", "WEB",
                                                 "API", "SDK", "PDF", "JPG", "PNG", "GIF", "MP3", "MP4", "AM", "PM", "BC", "AD",
                                                 "ID", "IP", "URL", "CPU", "GPU", "RAM", "AA", "BB", "CC", "DD", "QQ", "VS",
-                                                "DJ", "KTV", "VIP", "DIY" }.Contains(cleanText))
+                                                "DJ", "KTV", "VIP", "DIY", "USB", "LED", "DVD", "GPS", "NBA", "FIFA" }.Contains(cleanText))
                 {
                     // 没有元音字母，或长度达到 4 及以上 → 噪点
                     if (!"aeiouAEIOU".Any(c => cleanText.Contains(c)) || totalChars >= 4)

@@ -567,7 +567,7 @@ public class RecognitionTaskRunner
 
             // Both the waiter and the context are registered before OnFramesReady, so a handler
             // that calls SetVideoRegion or ResampleFrames straight away finds them.
-            var regionTcs = new TaskCompletionSource<RectangleF>();
+            var regionTcs = new TaskCompletionSource<RectangleF>(TaskCreationOptions.RunContinuationsAsynchronously);
             var ctx = new VideoContext { FilePath = filePath, Duration = durationSeconds, Group = 0 };
             lock (_lock)
             {
@@ -865,7 +865,7 @@ public class RecognitionTaskRunner
 
             OnNote?.Invoke(taskId, Pick($"样帧来自《{Path.GetFileName(sampleVideo)}》。👀 把字幕框出来，这一处套给 {total} 个视频~", $"样帧出炉！框一次字幕区域，{total} 个视频都照它来~"));
 
-            var regionTcs = new TaskCompletionSource<RectangleF>();
+            var regionTcs = new TaskCompletionSource<RectangleF>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (_lock)
             {
                 _videoRegions[taskId] = regionTcs;

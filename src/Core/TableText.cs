@@ -34,7 +34,7 @@ public static class TableText
         {
             var line = raw.TrimEnd('\r').Trim();
             if (line.Length == 0) continue;
-            if (!line.StartsWith("|") || !line.EndsWith("|")) return null;   // 含非管道行 → 不是纯表格
+            if (line.Length < 2 || !line.StartsWith("|") || !line.EndsWith("|")) return null;   // 含非管道行（含单个 "|"）→ 不是纯表格
             // The outer pipes are cut first, so "| a | b |" gives the body " a | b " and the cells
             // "a" and "b".
             var cells = SplitCells(line.Substring(1, line.Length - 2));

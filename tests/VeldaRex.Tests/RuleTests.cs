@@ -17,6 +17,28 @@ public class RuleTests
         Assert.False(TableText.IsTable(notTable));
         Assert.False(TableText.IsTable("| only | one row |"));
         Assert.Equal(notTable, TableText.ToDelimited(notTable, ','));
+        // A lone pipe, such as a recognised vertical rule, is not a table row.
+        Assert.False(TableText.IsTable("| a | b |\n|\n| c | d |"));
+        Assert.Equal("|", TableText.ToDelimited("|", ','));
+    }
+
+    [Fact]
+    public void NumberModeKeepsMagnitudeSuffixesAndFixesLookAlikes()
+    {
+        var result = new OcrEngine.OcrResult { FrameWidth = 400, Regions = new[] { "1.5B", "2T", "1B5", "1O.5%" }
+            .Select((t, i) => new OcrEngine.OcrRegion { Text = t, Score = 0.9f, Rect = new System.Drawing.Rectangle(10, 10 + i * 60, 120, 30) }).ToList() };
+        Assert.Equal("1.5B\n2T\n185\n10.5%", OcrEngine.ToNumberLine(result));
+    }
+
+    [Fact]
+    public void PostProcessorKeepsListedWordsAndDropsLetterNoise()
+    {
+        // "call" is all noise-set letters, "banana" has one letter three times, "go on" is a phrase
+        // of listed words, and DVD and FIFA are listed abbreviations.
+        foreach (var text in new[] { "call", "banana", "go on", "DVD", "FIFA" })
+            Assert.Equal(text, OcrPostProcessor.Process(text));
+        Assert.Equal("", OcrPostProcessor.Process("lawb"));
+        Assert.Equal("", OcrPostProcessor.Process("XYZ"));
     }
 
     [Fact]
