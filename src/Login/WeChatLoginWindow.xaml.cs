@@ -354,6 +354,7 @@ namespace VeldaRex.Login
                     _loginSuccess = false;
                     _errorMessage = "服务器未返回有效数据";
                     MessageBox.Show("登录失败：服务器未返回有效数据", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                    webView.CoreWebView2?.Navigate(LoginUrl);
                     return;
                 }
 
@@ -403,6 +404,7 @@ namespace VeldaRex.Login
                 _loginSuccess = false;
                 _errorMessage = ex.Message;
                 MessageBox.Show($"登录处理失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                webView.CoreWebView2?.Navigate(LoginUrl);
             }
             finally
             {
