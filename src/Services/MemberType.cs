@@ -1,5 +1,5 @@
 /*
- * Declares the membership plan kinds: trial, day, month and year.
+ * Declares the membership plan kinds: trial, day, month and year, and None for no membership.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;

@@ -4,8 +4,8 @@
  * public operation takes one static lock, reads the whole list, changes it in memory and writes
  * the whole list back, so operations within this process never interleave. Writes go to a temp
  * file that then replaces the store in one step. A file that fails to parse is moved aside, so
- * later loads start from an empty list. The message and session classes are the JSON shapes kept
- * in that file.
+ * later loads start from an empty list; a file that cannot be read or written throws. The message
+ * and session classes are the JSON shapes kept in that file.
  */
 using System;
 using System.Collections.Generic;
@@ -297,8 +297,10 @@ namespace VeldaRex.Services
                 if (!File.Exists(StorePath)) return new List<Session>();
                 return JsonConvert.DeserializeObject<List<Session>>(File.ReadAllText(StorePath)) ?? new List<Session>();
             }
-            catch (Exception ex)
+            catch (JsonException ex)
             {
+                // A read failure such as a locked file is thrown to the caller, so Save does not
+                // rewrite the store from an empty list.
                 // JSON 损坏常见于上次写入被强杀。改名留存坏档而不是留原地，否则每次启动都立刻
                 // 再次失败；损坏档也方便排查
                 QuarantineCorruptStore(ex);
@@ -325,8 +327,8 @@ namespace VeldaRex.Services
         private static void WriteAllInternal(List<Session> all)
         {
             string? tempPath = null;
-            // Any failure is swallowed, so callers such as Save and Rename get no error, and the
-            // finally block removes the leftover temp file.
+            // Any failure is thrown on to callers such as Save and Rename, and the finally block
+            // removes the leftover temp file.
             try
             {
                 string dir = Path.GetDirectoryName(StorePath)!;
@@ -352,6 +354,7 @@ namespace VeldaRex.Services
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {

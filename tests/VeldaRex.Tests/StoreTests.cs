@@ -88,4 +88,23 @@ public class StoreTests
         Assert.Equal(1, SessionStore.DeleteMany(new[] { "s2", "s2", "nope" }));
         Assert.Equal("s1", SessionStore.LoadAll().Single().Id);
     }
+
+    [Fact]
+    public void SessionStoreFailuresKeepTheStoredSessions()
+    {
+        var path = Path.Combine(TestSupport.Dir, "VeldaRex", "sessions.json");
+        SessionStore.DeleteMany(SessionStore.LoadAll().Select(s => s.Id!));
+        SessionStore.Save(NewSession("k1", "Kept", 1));
+        SessionStore.Save(NewSession("k2", "Also kept", 2));
+        // Another process holds the store while a session is saved.
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => SessionStore.Save(NewSession("k3", "New", 3)));
+        Assert.Equal(new[] { "k1", "k2" }, SessionStore.LoadAll().Select(s => s.Id));
+
+        // The store's place is taken, so the new list cannot be moved in.
+        File.Delete(path);
+        Directory.CreateDirectory(path);
+        try { Assert.ThrowsAny<IOException>(() => SessionStore.Save(NewSession("k4", "Lost", 4))); }
+        finally { Directory.Delete(path); }
+    }
 }
