@@ -408,6 +408,7 @@ public class JsBridge
     {
         // Waits at most 8000 ms for running tasks to stop.
         _taskRunner.StopAllAndWait(8000);
+        _membershipRefreshTimer?.Dispose();
     }
 
     public void OnWebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
