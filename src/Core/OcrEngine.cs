@@ -425,7 +425,7 @@ namespace VeldaRex.Core
         /// <summary>
         /// 字幕预处理：高度 &lt; minHeight 时按 scale 倍放大，再做 20 对比度增强。
         /// </summary>
-        private static Bitmap PreprocessForSubtitle(Bitmap image, int minHeight = 120, int scale = 2)
+        private static Bitmap PreprocessForSubtitle(Bitmap image, int minHeight = SubtitleStripHeightLimit, int scale = 2)
         {
             Bitmap working;
             // Only strips with a height from 1 to minHeight-1 are upscaled; for example 1000x60
@@ -519,13 +519,11 @@ namespace VeldaRex.Core
                 // recognition model is unusable; the catch below keeps that message.
                 PreflightModels();
 
-                string baseDir = AppDomain.CurrentDomain.BaseDirectory;
                 var model = new OCRModelConfig();
-                // These are the same folders that PreflightModels checks through DetModelDir,
-                // RecModelDir and ClsModelDir.
-                model.det_infer = Path.Combine(baseDir, @"inference\yt_PP-OCRv5_mobile_det_infer");
-                model.cls_infer = Path.Combine(baseDir, @"inference\yt_PP-OCRv5_mobile_cls_infer");
-                model.rec_infer = Path.Combine(baseDir, @"inference\yt_PP-OCRv5_mobile_rec_infer");
+                // These are the same folders that PreflightModels checks.
+                model.det_infer = DetModelDir;
+                model.cls_infer = ClsModelDir;
+                model.rec_infer = RecModelDir;
 
                 // 文本检测 / 文本识别（PP-OCRv5 mobile），方向分类关闭。
                 var para = new OCRParameter();
@@ -664,10 +662,10 @@ namespace VeldaRex.Core
             // Each side is at least 32 px (or the whole image side if it is smaller) and at most
             // the image. For a 1920 px width and norm.Width 0.01, 19 px becomes 32; norm.X 0.99
             // gives 1901, which is then clamped to 1920-32 = 1888 so the rectangle stays inside.
-            int w = Math.Max(Math.Min(32, width), Math.Min(width, (int)Math.Round((double)(norm.Width * width))));
-            int h = Math.Max(Math.Min(32, height), Math.Min(height, (int)Math.Round((double)(norm.Height * height))));
-            int x = Math.Max(0, Math.Min(width - w, (int)Math.Round((double)(norm.X * width))));
-            int y = Math.Max(0, Math.Min(height - h, (int)Math.Round((double)(norm.Y * height))));
+            int w = Math.Max(Math.Min(32, width), Math.Min(width, (int)Math.Round(norm.Width * width)));
+            int h = Math.Max(Math.Min(32, height), Math.Min(height, (int)Math.Round(norm.Height * height)));
+            int x = Math.Max(0, Math.Min(width - w, (int)Math.Round(norm.X * width)));
+            int y = Math.Max(0, Math.Min(height - h, (int)Math.Round(norm.Y * height)));
             return new Rectangle(x, y, w, h);
         }
 
@@ -772,8 +770,7 @@ namespace VeldaRex.Core
 
             // 3) 每行按「离最近锚点」把单元格归列；渐进缩进/同格多段都规整到锚点所在的列
             var grid = new List<List<string>>();
-            var sortedRows = rows.Take(MaxTableRows);
-            foreach (var row in sortedRows)
+            foreach (var row in rows.Take(MaxTableRows))
             {
                 var cells = new string[xs.Count];
                 for (int i = 0; i < cells.Length; i++) cells[i] = "";
