@@ -71,7 +71,7 @@ namespace VeldaRex.Core
             // never returns null.
             if (string.IsNullOrEmpty(text)) return string.Empty;
 
-            // 第一步：去掉控制字符和首尾空白
+            // 去掉控制字符和首尾空白
             text = Regex.Replace(text, @"[\x00-\x1F\x7F-\x9F]", "");
             // The control-character class also removes tabs and line breaks, so a multi-line
             // result is joined without a separator, e.g. "ab\ncd" becomes "abcd". The two Regex
@@ -91,14 +91,14 @@ namespace VeldaRex.Core
             // exposed one.
             if (string.IsNullOrEmpty(text)) return string.Empty;
 
-            // 第一步B：在所有过滤之前纠正常见错误识别
+            // 在所有过滤之前纠正常见错误识别
             text = CorrectCommonMisrecognizedPhrases(text);
 
-            // 第二步A：过滤过短的无意义文本
+            // 过滤过短的无意义文本
             text = FilterShortMeaninglessText(text);
             if (string.IsNullOrEmpty(text)) return string.Empty;
 
-            // 第三步A：处理开头和结尾的错误识别字符
+            // 处理开头和结尾的错误识别字符
             text = ProcessStartEndMisrecognizedChars(text);
             if (string.IsNullOrEmpty(text)) return string.Empty;
 
@@ -106,7 +106,7 @@ namespace VeldaRex.Core
             text = StripTrailingHallucinationChar(text);
             if (string.IsNullOrEmpty(text)) return string.Empty;
 
-            // 第五步：处理开头的标点和括号
+            // 处理开头的标点和括号
             text = ProcessStartPunctuation(text);
             // Edge punctuation and unmatched brackets are handled only after the '勳' and
             // trailing-character strips, because those are the steps that can uncover them.
@@ -118,23 +118,23 @@ namespace VeldaRex.Core
             // first and the exposed '中' is then dropped as a look-alike of '钟', giving "时钟".
             text = ProcessTrailingSimilarChar(text);
 
-            // 第八步B：处理中文+单个英文字母混识别的情况
+            // 处理中文+单个英文字母混识别的情况
             text = ProcessSingleEnglishInChinese(text);
 
-            // 第八步D：过滤短文本中「单个汉字+单个字母」的组合
+            // 过滤短文本中「单个汉字+单个字母」的组合
             text = FilterChineseLetterMix(text);
 
-            // 第八步C：过滤中文中混入的无意义英文字母
+            // 过滤中文中混入的无意义英文字母
             text = FilterNonsenseEnglishInChinese(text);
             if (string.IsNullOrEmpty(text)) return string.Empty;
 
-            // ★v1.0.1 新增：强制过滤所有【单独出现】的无意义字母（独立token形式的噪声）
+            // 强制过滤所有【单独出现】的无意义字母（独立token形式的噪声）
             text = FilterStandaloneNonsenseLetters(text);
             // FilterStandaloneNonsenseLetters can drop every token, e.g. a text that is only
             // "eiwT" (mixed case) becomes empty here.
             if (string.IsNullOrEmpty(text)) return string.Empty;
 
-            // 第九步：检查是否为无意义的字母序列文本
+            // 检查是否为无意义的字母序列文本
             if (IsNonsenseText(text)) return string.Empty;
 
             // Reaching this line means IsNonsenseText, which uses the non-conservative rules, did
@@ -173,7 +173,7 @@ namespace VeldaRex.Core
         }
 
         /// <summary>
-        /// 第二步A：过滤去掉标点后过短且没有实际含义的文本
+        /// 过滤去掉标点后过短且没有实际含义的文本
         /// 1. 去掉标点和空白后只剩一个字：只有明确的生僻字才过滤，其他单字保留
         /// 2. 只剩两个字：属于常见虚词/助词组合的过滤
         /// </summary>
@@ -237,7 +237,7 @@ namespace VeldaRex.Core
         }
 
         /// <summary>
-        /// ★v1.0.1 新增：过滤「中文」与「单个英文字母」混识别
+        /// 过滤「中文」与「单个英文字母」混识别
         /// 2-4 字文本中，若整段只是一个汉字加一个字母（字母在前或在后），去掉字母
         /// </summary>
         private static string FilterChineseLetterMix(string text)
@@ -559,19 +559,18 @@ namespace VeldaRex.Core
             };
 
             // 检查结尾单独字符是否为特别的误识别
-            char lastChar = text[text.Length - 2];
-            // lastChar holds the second-to-last character and finalChar the last. When the
-            // second-to-last is a key and the last is one of its listed look-alikes, the last is
-            // dropped, e.g. "时钟中" becomes "时钟" and "大天" becomes "大"; at most one character is
-            // removed per call.
-            char finalChar = text[text.Length - 1];
+            char secondLastChar = text[text.Length - 2];
+            // When the second-to-last is a key and the last is one of its listed look-alikes, the
+            // last is dropped, e.g. "时钟中" becomes "时钟" and "大天" becomes "大"; at most one
+            // character is removed per call.
+            char lastChar = text[text.Length - 1];
 
-            if (similarMappings.ContainsKey(lastChar))
+            if (similarMappings.ContainsKey(secondLastChar))
             {
-                foreach (var similarChar in similarMappings[lastChar])
+                foreach (var similarChar in similarMappings[secondLastChar])
                 {
                     // The inequality rules out the '钟' entry that lists itself, so "钟钟" is kept.
-                    if (finalChar == similarChar && finalChar != lastChar)
+                    if (lastChar == similarChar && lastChar != secondLastChar)
                     {
                         // 去掉结尾的误识别字符
                         return text.Substring(0, text.Length - 1);
@@ -583,7 +582,7 @@ namespace VeldaRex.Core
         }
 
         /// <summary>
-        /// 第八步C：过滤中文文本中混入的无意义英文字母（如"俺dd"）
+        /// 过滤中文文本中混入的无意义英文字母（如"俺dd"）
         /// </summary>
         private static string FilterNonsenseEnglishInChinese(string text)
         {
@@ -766,7 +765,7 @@ namespace VeldaRex.Core
         }
 
         /// <summary>
-        /// 第八步B：以中文为主的文本中，去掉开头、结尾和夹在汉字之间的单个英文字母
+        /// 以中文为主的文本中，去掉开头、结尾和夹在汉字之间的单个英文字母
         /// </summary>
         private static string ProcessSingleEnglishInChinese(string text)
         {
