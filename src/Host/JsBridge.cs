@@ -1286,9 +1286,8 @@ public class JsBridge
             ["filePath"] = files[0],
             ["filePaths"] = new JArray(files)
         });
-        // The cast binds the call to the list overload; StartFileTaskFromHost uses the single-path
-        // overload.
-        _taskRunner.StartFileTask(taskId, (IReadOnlyList<string>)files, frameInterval, tableMode);
+        // This is the list overload; StartFileTaskFromHost uses the single-path overload.
+        _taskRunner.StartFileTask(taskId, files, frameInterval, tableMode);
     }
 
     /// <summary>
