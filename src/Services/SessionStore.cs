@@ -352,10 +352,6 @@ namespace VeldaRex.Services
                 // renamed file.
                 tempPath = null;
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 if (tempPath != null)
